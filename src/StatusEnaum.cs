@@ -1,0 +1,12 @@
+namespace Downloader {
+    /// <summary>
+    /// The state of a download. None, the default, is a download that is not running.
+    /// </summary>
+    public enum StatusEnaum {
+        None,
+        InProgress,
+        Downloading,
+        DownloadedPartial,
+        Downloaded
+    }
+}
