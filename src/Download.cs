@@ -233,6 +233,8 @@ namespace Downloader {
             }
         }
         void SetResponseInfo(string statusDescr, long contentLength, long l1, long l2) {
+            if (OnInfoSet != null)
+                OnInfoSet(this, new InfoSetEventArgs(statusDescr, contentLength.ToString()));
         }
         void Progress(int totalBytes, double pctComplete,double transferRate) {
             if (OnProgress != null)
