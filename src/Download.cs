@@ -93,11 +93,12 @@ namespace Downloader {
                 if (File.Exists(sDestinationPath)) {
                     FileInfo f = new FileInfo(sDestinationPath);
                     resumePosition = f.Length;
-                    // Only an existing non-empty file whose length equals SizeOnDisk counts as
+                    // Only an existing non-empty file whose length equals Filesize counts as
                     // complete. A file that exists but does not match is appended to from its
                     // current length.
-                    if (resumePosition > 0 && resumePosition == SizeOnDisk) {
+                    if (resumePosition > 0 && resumePosition == Filesize) {
                         // Download is complete.
+                        this.Status = StatusEnaum.Downloaded;
                         return;
                     }
                 }
@@ -119,6 +120,8 @@ namespace Downloader {
                     state = new HttpWebRequestState(BUFFER_SIZE);
                     state.request = request;
                 } else {
+                    saveFileStream.Close();
+                    this.Status = StatusEnaum.None;
                     System.Windows.Forms.MessageBox.Show("URL must be http://xxx");
                 }
                 if (request != null) {
@@ -131,10 +134,11 @@ namespace Downloader {
                     request.BeginGetResponse(new AsyncCallback(RespCallbackHttp), state);
                 }
             } catch (Exception ex) {
-                // The file stream is closed on a setup failure so that a later Start can open the
-                // same path again.
+                // The file stream is closed and Status set back to None on a setup failure so
+                // that a later Start can open the same path again.
                 if (saveFileStream != null)
                     saveFileStream.Close();
+                this.Status = StatusEnaum.None;
                 System.Windows.Forms.MessageBox.Show(
                     string.Format("EXC in button1_Click(): {0}", ex.Message));
             }
@@ -169,12 +173,13 @@ namespace Downloader {
                 // the file before the next read is started.
                 streamResponse.BeginRead(state.bufferRead, 0, BUFFER_SIZE, new AsyncCallback(ReadCallback), state);
             } catch (Exception ex) {
-                // Flushing before closing keeps the bytes already received, so a later Start can
-                // resume from that length.
+                // Flushing before closing keeps the bytes already received, and Status goes back
+                // to None, so a later Start can resume from that length.
                 if (saveFileStream != null) {
                     saveFileStream.Flush();
                     saveFileStream.Close();
                 }
+                this.Status = StatusEnaum.None;
                 System.Windows.Forms.MessageBox.Show(
                     string.Format("EXC in RespCallbackHttp(): {0}", ex.Message));
             }
@@ -228,6 +233,7 @@ namespace Downloader {
                     saveFileStream.Flush();
                     saveFileStream.Close();
                 }
+                this.Status = StatusEnaum.None;
                 System.Windows.Forms.MessageBox.Show(
                     string.Format("EXC in ReadCallback(): {0}", ex.Message));
             }
