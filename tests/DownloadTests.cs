@@ -99,5 +99,25 @@ namespace Downloader.Tests {
             StartAndWait();
             Assert.Single(ranges);
         }
+
+        [Fact]
+        public void ResumeAsksForTheRestAndStartsAtThePartHeld() {
+            File.WriteAllBytes(path, data.Take(data.Length / 2).ToArray());
+            download.Filesize = data.Length;
+            download.SizeOnDisk = data.Length / 2;
+            StartAndWait();
+            Assert.Equal(50, download.ProgressValue);
+            Assert.Equal(new[] { "bytes=50000-" }, ranges);
+            Assert.Equal(data, File.ReadAllBytes(path));
+        }
+
+        [Fact]
+        public void StartOnACompleteFileSendsNoRequest() {
+            File.WriteAllBytes(path, data);
+            download.Filesize = data.Length;
+            download.Start(url, path);
+            Assert.Equal(StatusEnaum.Downloaded, download.Status);
+            Assert.Empty(ranges);
+        }
     }
 }
