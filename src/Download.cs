@@ -156,6 +156,12 @@ namespace Downloader {
                 long l1, l2;
                 var response = (HttpWebResponse)request.EndGetResponse(asyncResult);
                 state.response = response;
+                // A server that ignores the Range answers OK with the whole file, which then
+                // replaces the part held instead of being appended to it.
+                if (response.StatusCode == HttpStatusCode.OK) {
+                    saveFileStream.Close();
+                    saveFileStream = new FileStream(saveFileStream.Name, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
+                }
                 // Get the status line.
                 strStatus = response.StatusDescription;
                 // Get the real content length.

@@ -31,13 +31,16 @@ namespace Downloader.Tests {
             listener.BeginGetContext(Serve, null);
             download.OnDone += delegate { done.Set(); };
         }
-        // "Range: bytes=N-" is answered with 206 and the bytes from N on.
+        bool ignoreRange;
+        // "Range: bytes=N-" is answered with 206 and the bytes from N on, unless ignoreRange is
+        // set.
         void Serve(IAsyncResult result) {
             try {
                 HttpListenerContext context = listener.EndGetContext(result);
                 listener.BeginGetContext(Serve, null);
                 string range = context.Request.Headers["Range"];
                 lock (ranges) ranges.Add(range);
+                if (ignoreRange) range = null;
                 int start = range == null ? 0 : int.Parse(range.Substring(6).TrimEnd('-'));
                 if (range != null) context.Response.StatusCode = 206;
                 context.Response.ContentLength64 = data.Length - start;
@@ -108,6 +111,15 @@ namespace Downloader.Tests {
             StartAndWait();
             Assert.Equal(50, download.ProgressValue);
             Assert.Equal(new[] { "bytes=50000-" }, ranges);
+            Assert.Equal(data, File.ReadAllBytes(path));
+        }
+
+        [Fact]
+        public void ResumeFromAServerThatIgnoresTheRangeKeepsOneCopy() {
+            ignoreRange = true;
+            File.WriteAllBytes(path, data.Take(data.Length / 2).ToArray());
+            download.Filesize = data.Length;
+            StartAndWait();
             Assert.Equal(data, File.ReadAllBytes(path));
         }
 
