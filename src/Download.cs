@@ -180,12 +180,14 @@ namespace Downloader {
                 streamResponse.BeginRead(state.bufferRead, 0, BUFFER_SIZE, new AsyncCallback(ReadCallback), state);
             } catch (Exception ex) {
                 // Flushing before closing keeps the bytes already received, and Status goes back
-                // to None, so a later Start can resume from that length.
+                // to None, raised with Current, so a later Start can resume from that length.
                 if (saveFileStream != null) {
                     saveFileStream.Flush();
                     saveFileStream.Close();
                 }
                 this.Status = StatusEnaum.None;
+                if (Current != null)
+                    Current(this, null);
                 System.Windows.Forms.MessageBox.Show(
                     string.Format("EXC in RespCallbackHttp(): {0}", ex.Message));
             }
@@ -236,10 +238,18 @@ namespace Downloader {
                 }
             } catch (Exception ex) {
                 if (saveFileStream != null) {
-                    saveFileStream.Flush();
-                    saveFileStream.Close();
+                    // Close writes out the buffer and releases the file.
+                    try {
+                        saveFileStream.Close();
+                    } catch (IOException) {
+                        // Where a write failed, the disk refuses those bytes again: Close throws,
+                        // but the file is shut.
+                    }
                 }
                 this.Status = StatusEnaum.None;
+                if (Current != null)
+                    Current(this, null);
+                ((WebRequestState)asyncResult.AsyncState).response.Close();
                 System.Windows.Forms.MessageBox.Show(
                     string.Format("EXC in ReadCallback(): {0}", ex.Message));
             }

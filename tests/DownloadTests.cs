@@ -33,7 +33,7 @@ namespace Downloader.Tests {
         }
         bool ignoreRange;
         // "Range: bytes=N-" is answered with 206 and the bytes from N on, unless ignoreRange is
-        // set.
+        // set; a path other than "/" with 404.
         void Serve(IAsyncResult result) {
             try {
                 HttpListenerContext context = listener.EndGetContext(result);
@@ -43,6 +43,7 @@ namespace Downloader.Tests {
                 if (ignoreRange) range = null;
                 int start = range == null ? 0 : int.Parse(range.Substring(6).TrimEnd('-'));
                 if (range != null) context.Response.StatusCode = 206;
+                if (context.Request.Url.AbsolutePath != "/") context.Response.StatusCode = 404;
                 context.Response.ContentLength64 = data.Length - start;
                 context.Response.OutputStream.Write(data, start, data.Length - start);
                 context.Response.Close();
@@ -121,6 +122,33 @@ namespace Downloader.Tests {
             download.Filesize = data.Length;
             StartAndWait();
             Assert.Equal(data, File.ReadAllBytes(path));
+        }
+
+        [Fact]
+        public void ARefusedStartSetsNoneAndTheCorrectedStartDownloads() {
+            try {
+                download.Start("not a url", path);
+            } catch (TypeInitializationException) {
+                // With no display the message box cannot open.
+            }
+            Assert.Equal(StatusEnaum.None, download.Status);
+            StartAndWait();
+            Assert.Equal(data, File.ReadAllBytes(path));
+        }
+
+        [Theory]
+        [InlineData("missing", null)]
+        [InlineData("", "/dev/full")]
+        public void AFailedTransferSetsNoneAndRaisesCurrent(string file, string target) {
+            var refused = new ManualResetEvent(false);
+            download.Current += delegate { if (download.Status == StatusEnaum.None) refused.Set(); };
+            try {
+                download.Start(url + file, target ?? path);
+            } catch (TypeInitializationException) {
+                // With no display the message box throws, out of Start where the response came
+                // at once.
+            }
+            Assert.True(refused.WaitOne(10000));
         }
 
         [Fact]
