@@ -30,7 +30,7 @@ namespace Downloader {
     }
     class Download {
         int mFilesize;
-        public StatusEnaum Status { get; set; }
+        public StatusEnum Status { get; set; }
         public delegate void CurrentEventHandler(object sender, EventArgs e);
         public event CurrentEventHandler Current;
         public event EventHandler<InfoSetEventArgs> OnInfoSet;
@@ -60,11 +60,11 @@ namespace Downloader {
                 if (mSizeOnDisk == Filesize)
                 {
                     Downloaded = true;
-                    Status = StatusEnaum.Downloaded;
+                    Status = StatusEnum.Downloaded;
                 }
                 else
                 {
-                    Status = StatusEnaum.DownloadedPartial;
+                    Status = StatusEnum.DownloadedPartial;
                     if (Current != null)
                         Current(this, null);
                 }
@@ -77,10 +77,10 @@ namespace Downloader {
         public void Start(string urlPath, string sDestinationPath) {
             // A second Start while a transfer is pending is ignored, so one FileStream and one
             // read loop exist at a time.
-            if (this.Status == StatusEnaum.Downloading || this.Status == StatusEnaum.InProgress)
+            if (this.Status == StatusEnum.Downloading || this.Status == StatusEnum.InProgress)
                 return;
             Cancelled = false;
-            this.Status = StatusEnaum.InProgress;
+            this.Status = StatusEnum.InProgress;
 
             if (Current != null)
                 Current(this, null);
@@ -98,7 +98,7 @@ namespace Downloader {
                     // current length.
                     if (resumePosition > 0 && resumePosition == Filesize) {
                         // Download is complete.
-                        this.Status = StatusEnaum.Downloaded;
+                        this.Status = StatusEnum.Downloaded;
                         return;
                     }
                 }
@@ -121,7 +121,7 @@ namespace Downloader {
                     state.request = request;
                 } else {
                     saveFileStream.Close();
-                    this.Status = StatusEnaum.None;
+                    this.Status = StatusEnum.None;
                     System.Windows.Forms.MessageBox.Show("URL must be http://xxx");
                 }
                 if (request != null) {
@@ -138,7 +138,7 @@ namespace Downloader {
                 // that a later Start can open the same path again.
                 if (saveFileStream != null)
                     saveFileStream.Close();
-                this.Status = StatusEnaum.None;
+                this.Status = StatusEnum.None;
                 System.Windows.Forms.MessageBox.Show(
                     string.Format("EXC in button1_Click(): {0}", ex.Message));
             }
@@ -147,7 +147,7 @@ namespace Downloader {
             try {
                 // Status moves to Downloading only on the thread pool callback, so a status check
                 // from the UI can still see InProgress after Start has returned.
-                this.Status = StatusEnaum.Downloading;
+                this.Status = StatusEnum.Downloading;
                 WebRequestState state = (WebRequestState)asyncResult.AsyncState;
                 WebRequest request = state.request;
 
@@ -185,7 +185,7 @@ namespace Downloader {
                     saveFileStream.Flush();
                     saveFileStream.Close();
                 }
-                this.Status = StatusEnaum.None;
+                this.Status = StatusEnum.None;
                 if (Current != null)
                     Current(this, null);
                 System.Windows.Forms.MessageBox.Show(
@@ -246,7 +246,7 @@ namespace Downloader {
                         // but the file is shut.
                     }
                 }
-                this.Status = StatusEnaum.None;
+                this.Status = StatusEnum.None;
                 if (Current != null)
                     Current(this, null);
                 ((WebRequestState)asyncResult.AsyncState).response.Close();

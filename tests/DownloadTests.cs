@@ -89,12 +89,12 @@ namespace Downloader.Tests {
             download.Filesize = 1536;
             Assert.Equal("1.50 Kb", download.SizeText);
             download.SizeOnDisk = 2000;
-            Assert.Equal(StatusEnaum.DownloadedPartial, download.Status);
+            Assert.Equal(StatusEnum.DownloadedPartial, download.Status);
             download.SizeOnDisk = 1000;
-            Assert.Equal(StatusEnaum.DownloadedPartial, download.Status);
+            Assert.Equal(StatusEnum.DownloadedPartial, download.Status);
             Assert.Equal(2, current);
             download.SizeOnDisk = 1536;
-            Assert.Equal(StatusEnaum.Downloaded, download.Status);
+            Assert.Equal(StatusEnum.Downloaded, download.Status);
         }
 
         [Fact]
@@ -131,7 +131,7 @@ namespace Downloader.Tests {
             } catch (TypeInitializationException) {
                 // With no display the message box cannot open.
             }
-            Assert.Equal(StatusEnaum.None, download.Status);
+            Assert.Equal(StatusEnum.None, download.Status);
             StartAndWait();
             Assert.Equal(data, File.ReadAllBytes(path));
         }
@@ -141,7 +141,7 @@ namespace Downloader.Tests {
         [InlineData("", "/dev/full")]
         public void AFailedTransferSetsNoneAndRaisesCurrent(string file, string target) {
             var refused = new ManualResetEvent(false);
-            download.Current += delegate { if (download.Status == StatusEnaum.None) refused.Set(); };
+            download.Current += delegate { if (download.Status == StatusEnum.None) refused.Set(); };
             try {
                 download.Start(url + file, target ?? path);
             } catch (TypeInitializationException) {
@@ -156,7 +156,7 @@ namespace Downloader.Tests {
             File.WriteAllBytes(path, data);
             download.Filesize = data.Length;
             download.Start(url, path);
-            Assert.Equal(StatusEnaum.Downloaded, download.Status);
+            Assert.Equal(StatusEnum.Downloaded, download.Status);
             Assert.Empty(ranges);
         }
     }

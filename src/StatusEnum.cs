@@ -2,7 +2,7 @@ namespace Downloader {
     /// <summary>
     /// The state of a download. None, the default, is a download that is not running.
     /// </summary>
-    public enum StatusEnaum {
+    public enum StatusEnum {
         None,
         InProgress,
         Downloading,
