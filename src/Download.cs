@@ -153,7 +153,6 @@ namespace Downloader {
 
                 // End the request.
                 string strStatus = "";
-                long l1, l2;
                 var response = (HttpWebResponse)request.EndGetResponse(asyncResult);
                 state.response = response;
                 // A server that ignores the Range answers OK with the whole file, which then
@@ -166,14 +165,12 @@ namespace Downloader {
                 strStatus = response.StatusDescription;
                 // Get the real content length.
                 state.totalBytes = state.response.ContentLength;
-                l1 = state.response.ContentLength; ;
-                l2 = 0;
 
                 if (!string.IsNullOrEmpty(strStatus))
-                    state.respInfoCB(strStatus, l1, l2, 0);
+                    state.respInfoCB(strStatus, state.totalBytes, 0, 0);
 
                 Stream streamResponse = state.response.GetResponseStream();
-                state.streamResponse = streamResponse; ;
+                state.streamResponse = streamResponse;
                 count++;
                 // Each read hands the same buffer to the next BeginRead, so a chunk is written to
                 // the file before the next read is started.
