@@ -115,7 +115,7 @@ namespace Downloader {
                 if (fileURI.Scheme == Uri.UriSchemeHttp || fileURI.Scheme == Uri.UriSchemeHttps) {
                     request = (HttpWebRequest)WebRequest.Create(fileURI);
                     // Teilweisen Download erlauben, aber nur einen einzigen Bereich mit offenem Ende
-                    request.AddRange((int)resumePosition);
+                    request.AddRange(resumePosition);
                     request.Proxy = null;
                     state = new HttpWebRequestState(BUFFER_SIZE);
                     state.request = request;
@@ -201,7 +201,7 @@ namespace Downloader {
                     saveFileStream.Write(state.bufferRead, 0, read);
                     state.bytesRead += read;
                     double pctComplete = (double)state.bytesRead /
-                    (double)state.totalBytes * 100;
+                    state.totalBytes * 100;
                     TimeSpan ts = DateTime.Now - state.transferStart;
                     // Rate in KB per second: 2048 bytes read after 1000 ms gives
                     // 2048*1000/(1000*1024) = 2.0. Just after the start the elapsed time can be
