@@ -73,7 +73,6 @@ namespace Downloader {
         public int ProgressValue { get; set; }
         FileStream saveFileStream;
         const int BUFFER_SIZE = 1027;
-        int count;
         public void Start(string urlPath, string sDestinationPath) {
             // A second Start while a transfer is pending is ignored, so one FileStream and one
             // read loop exist at a time.
@@ -171,7 +170,6 @@ namespace Downloader {
 
                 Stream streamResponse = state.response.GetResponseStream();
                 state.streamResponse = streamResponse;
-                count++;
                 // Each read hands the same buffer to the next BeginRead, so a chunk is written to
                 // the file before the next read is started.
                 streamResponse.BeginRead(state.bufferRead, 0, BUFFER_SIZE, new AsyncCallback(ReadCallback), state);
